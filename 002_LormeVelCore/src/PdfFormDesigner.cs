@@ -8,10 +8,10 @@ namespace LormeVel.Core;
 
 /// <summary>AcroForm field rules and writing used by the form designer.</summary>
 public static class PdfFormDesigner {
-    public static bool IsField(MarkupKind kind)=>kind is MarkupKind.FormText or MarkupKind.FormCheckBox or MarkupKind.FormRadio or MarkupKind.FormCombo or MarkupKind.FormList;
+    public static bool IsField(MarkupKind kind)=>kind is MarkupKind.FormText or MarkupKind.FormCheck or MarkupKind.FormRadio or MarkupKind.FormCombo or MarkupKind.FormList;
     public static bool IsValueField(MarkupKind kind)=>kind is MarkupKind.FormText or MarkupKind.FormCombo or MarkupKind.FormList;
     public static bool IsChoice(MarkupKind kind)=>kind is MarkupKind.FormCombo or MarkupKind.FormList;
-    public static bool IsButton(MarkupKind kind)=>kind is MarkupKind.FormCheckBox or MarkupKind.FormRadio;
+    public static bool IsButton(MarkupKind kind)=>kind is MarkupKind.FormCheck or MarkupKind.FormRadio;
     /// <summary>
     /// Choices are split one per line, with CRLF normalised, entries trimmed and blank lines
     /// dropped. For example, "a\r\n\r\n b " gives ["a","b"].

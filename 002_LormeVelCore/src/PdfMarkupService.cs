@@ -19,23 +19,23 @@ public sealed record PdfMarkup(int Page, MarkupKind Kind, double X1,
     string FormChoices = "")
 {
     /// <summary>
-    /// Form kinds from TextField to Signature get opaque white, so this depends on those kinds
-    /// staying next to each other in the enum. Other kinds default to 0, whose zero alpha means no
-    /// visible fill.
+    /// Kinds from Signature to FormList get opaque white, so this depends on those kinds staying
+    /// next to each other in the enum. Other kinds default to 0, whose zero alpha means no visible
+    /// fill.
     /// </summary>
     public uint FillArgb => Fill ??
         (Kind is MarkupKind.Highlight ? 0x55FFD600u :
-        Kind is >= MarkupKind.TextField and
-            <= MarkupKind.Signature ? 0xFFFFFFFFu : 0);
+        Kind is >= MarkupKind.Signature and
+            <= MarkupKind.FormList ? 0xFFFFFFFFu : 0);
 
     public uint StrokeArgb => Stroke ?? 0xFFB30000u;
 
     /// <summary>
-    /// Only rectangles and ellipses get a default border of 2 points; every other kind defaults to
-    /// none.
+    /// Only the outline kinds, frames and arrows, get a default border of 2 points; every other
+    /// kind defaults to none.
     /// </summary>
     public double StrokePoints => BorderWidth ??
-        ((Kind is MarkupKind.Rectangle or MarkupKind.Ellipse) ? 2 : 0);
+        ((Kind is MarkupKind.Frame or MarkupKind.Arrow) ? 2 : 0);
 }
 
 public static class PdfMarkupService
