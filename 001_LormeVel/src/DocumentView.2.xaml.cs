@@ -76,9 +76,9 @@ public partial class DocumentView
             _snapPage = page;
             var snapX = SnapAxis(page, true, [moved.X1, moved.X2, (moved.X1 + moved.X2) / 2], _objectIndex);
             var snapY = SnapAxis(page, false, [moved.Y1, moved.Y2, (moved.Y1 + moved.Y2) / 2], _objectIndex);
-            var result = MoveObject(moved, new Vector(snapX.Delta, snapY.Delta), 0);
-            if (Math.Abs(result.X1 - moved.X1 - snapX.Delta) < 0.00000001) _guideX = snapX.Guide;
-            if (Math.Abs(result.Y1 - moved.Y1 - snapY.Delta) < 0.00000001) _guideY = snapY.Guide;
+            var result = MoveObject(moved, new Vector(snapX.offset, snapY.offset), 0);
+            if (Math.Abs(result.X1 - moved.X1 - snapX.offset) < 0.00000001) _guideX = snapX.guide;
+            if (Math.Abs(result.Y1 - moved.Y1 - snapY.offset) < 0.00000001) _guideY = snapY.guide;
             return result;
         }
         var point = part == 1 ? new Point(moved.X1, moved.Y1) : new Point(moved.X2, moved.Y2);
@@ -133,7 +133,7 @@ public partial class DocumentView
         else CopyText_Click(this, new RoutedEventArgs());
     }
 
-    private void PasteObject(int page, Point? point)
+    private void PasteObject(int page, Point? point = null)
     {
         if (_busy || _layoutPending || _tool != 0 || page < 0 || page >= _slots.Count) return;
         try
@@ -147,11 +147,11 @@ public partial class DocumentView
                 if (!CanDesignForms) throw new NotSupportedException("Formularerstellung gehört zu Pro.");
                 if (_rotations.ContainsKey(page)) throw new NotSupportedException("Formularfelder auf gedrehten Seiten noch nicht verfügbar.");
                 PdfMarkupService.CheckEditablePage(_previewPath, page);
-                if (m.Kind == MarkupKind.RadioButton)
+                if (m.Kind == MarkupKind.FormRadio)
                 {
                     string value = m.FormOption; int n = 2;
-                    while (_marks.Any(f => f.Kind == MarkupKind.RadioButton && f.Text == m.Text && f.FormOption == m.FormOption)) m = m with { FormOption = value + "_" + n++ };
-                    if (_marks.Any(f => f.Kind == MarkupKind.RadioButton && f.Text == m.Text && f.FormSelected)) m = m with { FormSelected = false };
+                    while (_marks.Any(f => f.Kind == MarkupKind.FormRadio && f.Text == m.Text && f.FormOption == m.FormOption)) m = m with { FormOption = value + "_" + n++ };
+                    if (_marks.Any(f => f.Kind == MarkupKind.FormRadio && f.Text == m.Text && f.FormSelected)) m = m with { FormSelected = false };
                 }
                 else { string stem = m.Text; int n = 2; while (_marks.Any(f => PdfFormDesigner.IsField(f.Kind) && f.Text == m.Text)) m = m with { Text = stem + "_" + n++ }; }
                 PdfFormDesigner.Validate(m);
@@ -214,13 +214,13 @@ public partial class DocumentView
         };
         bool canPaste = false;
         try { canPaste = Clipboard.ContainsData(ObjectClipboardFormat); } catch { }
-        Item(L.T("Rückgängig"), "Strg+Z", CanUndoEdit, () => Comment_Undo(this, new RoutedEventArgs()));
-        Item(L.T("Wiederholen"), "Strg+Y", CanRedoEdit, () => Comment_Redo(this, new RoutedEventArgs()));
+        Item(L.T("Rückgängig"), "Strg+Z", CanUndoEdit, () => UndoEdit_Click(this, new RoutedEventArgs()));
+        Item(L.T("Wiederholen"), "Strg+Y", CanRedoEdit, () => RedoEdit_Click(this, new RoutedEventArgs()));
         menu.Items.Add(new Separator());
         Item(L.T("Kopieren"), "Strg+C", ObjectSelected || _selectedText.Length > 0, CopyCurrent);
         Item(L.T("Ausschneiden"), "Strg+X", ObjectSelected, () =>
         {
-            if (CopyObject()) { RememberEdit(); _marks.RemoveAt(_objectIndex); ClearSelection(); _objectIndex = -1; RedrawOverlays(); UpdateControls(); SaveCommentDraft(); }
+            if (CopyObject()) { RememberEdit(); _marks.RemoveAt(_objectIndex); ClearSelection(); _objectIndex = -1; RedrawOverlays(); UpdateControls(); }
         });
         Item(L.T("Einfügen"), "Strg+V", canPaste, () => PasteObject(page, p));
         menu.Items.Add(new Separator());
@@ -247,7 +247,7 @@ public partial class DocumentView
         if (_busy || _tool != 0 || _layoutPending || _previewPath is null || _pageIndex < 0 || _pageIndex >= _slots.Count) return;
         try
         {
-            string? text = SignatureDialog.Show(Host, ((App)Application.Current).IsPro);
+            string? text = SignatureDialog.Show(Host, ((App)Application.Current).IsPro, true);
             if (text is null) return;
             var slot = _slots[_pageIndex];
             double aspect = SignatureGeometry.Aspect(text);
@@ -282,7 +282,7 @@ public partial class DocumentView
                 if ((DateTime.UtcNow - _autoStart).TotalMilliseconds > 250) { StopAutoScroll(); return; }
             }
             Vector d = Mouse.GetPosition(PreviewScroll) - _autoOrigin;
-            double dx = ApplyDeadZone(d.X), dy = ApplyDeadZone(d.Y);
+            double dx = EaseDrag(d.X), dy = EaseDrag(d.Y);
             if (Math.Abs(dx) > 0) PreviewScroll.ScrollToHorizontalOffset(
                 PreviewScroll.HorizontalOffset + dx);
             if (Math.Abs(dy) > 0) PreviewScroll.ScrollToVerticalOffset(

@@ -450,7 +450,7 @@ public partial class DocumentView : UserControl
             double size = double.IsFinite(first.Size) ? Math.Clamp(first.Size, 4, 144) : 12;
             if (DesignDialog.Show(Host, "Der ausgewählte Text wird mit einer neuen, editierbaren Textbox überdeckt. Der Originaltext bleibt im PDF enthalten und kann weiterhin gefunden oder kopiert werden. Nur für optische Korrekturen auf einfarbigem Hintergrund verwenden, nicht für vertrauliche Daten.\n\nErkannte Schrift: " + first.Font + " · verwendete Schrift: " + fontFamily + ". Position, Schrift und Farbe sind eine Annäherung.", "PDF-Text optisch ersetzen", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.No, "Optisch ersetzen") != System.Windows.MessageBoxResult.Yes) return;
             int pageId = _selectedPage;
-            MarkupKind kind = MarkupKind.MaskReplace;
+            MarkupKind kind = MarkupKind.Text;
             // The box is in page fractions, so point padding is divided by the page size. On a
             // page 600 wide, 2 points is about 0.0033. At size 12 on a page 800 high, the bottom
             // grows by 12·0.7/800 = 0.0105. Each edge is clamped to the page.

@@ -190,7 +190,7 @@ public partial class DocumentView : UserControl
             var snap = SnapAxis(page, true, [point.X, point.X + w / 2, point.X + w], -1);
             var snappedY = SnapAxis(page, false, [point.Y, point.Y + h / 2, point.Y + h], -1);
             // Clamping keeps the whole field on the page.
-            var x = Math.Clamp(point.X + snap.delta, 0, 1 - w); var y = Math.Clamp(point.Y + snappedY.delta, 0, 1 - h);
+            var x = Math.Clamp(point.X + snap.offset, 0, 1 - w); var y = Math.Clamp(point.Y + snappedY.offset, 0, 1 - h);
             var field = NewFormField(new PdfMarkup(page, kind, x, y, x + w, y + h, "", 12, "Arial", false, false, null, null, 0xFF000000, null, null, MarkupAlignment.Left, "", "Option1", false, false, _mode == ReaderMode.FormMultiline));
             PdfFormDesigner.Validate(field);
             // RememberEdit runs before the field is added, so it records the state without the new

@@ -35,9 +35,9 @@ public partial class DocumentView : UserControl
     private Point _panStart;
     private double _panX, _panY;
     private bool _panning;
-    private bool _mergeWorkspace = true;
+    private bool _mergeWorkspace;
     private bool _active;
-    private (double X, double Y, int P)? _hiddenPosition;
+    private (double X, double Y, int Page)? _hiddenPosition;
 
     private const string ObjectClipboardFormat = "lormeVel.Markup.v1";
     private DateTime _sourceWriteUtc;
@@ -47,7 +47,7 @@ public partial class DocumentView : UserControl
     private string[]? _savedFormValues, _savedFormOriginal;
     private long _historyBranch, _savedHistoryBranch;
     private int _savedUndoCount, _savedRedoCount;
-    private PdfFormSession.Field[] _formFields = [];
+    private PdfFormSession.Field[]? _formFields;
     private bool _formSync;
     private int _selectionRequest;
     private Point _gestureStart, _gestureEnd;
