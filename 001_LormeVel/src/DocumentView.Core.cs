@@ -181,7 +181,7 @@ bool FormDirty=>FormMode?!(_savedFormValues??_formFields.Select(f=>f.Value).ToAr
 void FillForm_Click(object sender,RoutedEventArgs e){
  if(_busy||_tool!=(int)Tool.Select||_previewPath==null)return;
  if(FormMode){
-  if(FormDirty&&DesignDialog.Show(Host,"Nicht gespeicherte Formularwerte verwerfen?","Formular",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No,"Statisch exportieren")!=MessageBoxResult.Yes)return;
+  if(FormDirty&&DesignDialog.Show(Host,"Nicht gespeicherte Formularwerte verwerfen?","Formular",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No,"Verwerfen")!=MessageBoxResult.Yes)return;
   // Leaving form mode is recorded only when values differ from the originals, so it can be undone.
   if(!_formFields.Select(f=>f.Value).SequenceEqual(_formValues))RememberEdit();
   ResetInlineForm();UpdateControls();SetStatus(L.T("Formularmodus beendet."));return;
