@@ -206,4 +206,11 @@ void ResetInlineForm(){_formFields=null;_formWidgets=Array.Empty<PdfFormSession.
 /// the value changes.
 /// </summary>
 void UpdateFormValue(int index,string value,Control source){if(_formSync||!FormMode||_busy||_formValues[index]==value)return;RememberEdit();_formValues[index]=value;SyncFormControls(source);UpdateControls();}
+/// <summary>
+/// Field i keeps its name beside the edited field when the names differ. The same name is allowed
+/// only for two radios of one group that keep AddFields' rules: distinct options, at most one
+/// preselected and one Required value.
+/// </summary>
+static bool TryNamesCompatible(IReadOnlyList<LormeVel.Core.PdfMarkup> marks,int i,LormeVel.Core.PdfMarkup result){var m=marks[i];
+ return m.Text!=result.Text||m.Kind==MarkupKind.FormRadio&&result.Kind==MarkupKind.FormRadio&&m.FormOption!=result.FormOption&&!(m.FormSelected&&result.FormSelected)&&m.FormRequired==result.FormRequired;}
 }

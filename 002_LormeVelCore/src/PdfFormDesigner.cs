@@ -28,6 +28,21 @@ public static class PdfFormDesigner {
     /// <summary>Initial PDF size of a new field of the given kind.</summary>
     public static (double W,double H) DefaultSize(MarkupKind kind,bool multiline=false) => kind switch { MarkupKind.FormText=>multiline?(180,66):(150,22), MarkupKind.FormCombo=>(150,22), MarkupKind.FormList=>(150,72), _=>(110,14) };
 
+    /// <summary>Form-field kinds; the form-field dialog checks names only against these.</summary>
+    public static bool EditableField(PdfMarkup mark)=>IsField(mark.Kind);
+    /// <summary>
+    /// The form-field dialog's content on the mark. Every kind takes name, Required, size and export;
+    /// text fields also value, multiline and alignment; choice fields choices and value, and only a
+    /// combo its alignment; checkboxes and radios label and selection, and only a radio its option.
+    /// Whatever the kind's dialog does not show stays as it was.
+    /// </summary>
+    public static PdfMarkup WithContent(PdfMarkup mark,string name,string label,bool selected,bool required,double fontSize,MarkupAlignment alignment,string? export,string option,string value,bool multiline,string choices){
+        var m=mark with{Text=name,FormRequired=required,FontSize=fontSize,FormExport=export};
+        if(mark.Kind==MarkupKind.FormText) return m with{FormValue=value,FormMultiline=multiline,Alignment=alignment};
+        if(IsChoice(mark.Kind)) return m with{FormChoices=choices,FormValue=value,Alignment=mark.Kind==MarkupKind.FormCombo?alignment:mark.Alignment};
+        return m with{FormLabel=label,FormSelected=selected,FormOption=mark.Kind==MarkupKind.FormRadio?option:mark.FormOption};
+    }
+
     public static void Validate(PdfMarkup field){
         if(!IsField(field.Kind)) return;
         // In AcroForm a period separates partial names in a fully qualified field name, so it is

@@ -16,7 +16,7 @@ public sealed record PdfMarkup(int Page, MarkupKind Kind, double X1,
     string FormValue = "", string FormOption = "Option1",
     bool FormSelected = false, bool FormRequired = false,
     bool FormMultiline = false, string? FormLabel = null,
-    string FormChoices = "")
+    string FormChoices = "", string? FormExport = null)
 {
     /// <summary>
     /// Kinds from Signature to FormList get opaque white, so this depends on those kinds staying
