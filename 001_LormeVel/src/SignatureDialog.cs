@@ -63,7 +63,7 @@ internal static class SignatureDialog{
         {
             if(list.SelectedItem is not SignatureVault.Entry item)return;
             // Deleting uses the PIN currently typed in the main field.
-            if(DesignDialog.Show(d,"Vorlage dauerhaft löschen?","Unterschriften",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No,"Statisch exportieren")==MessageBoxResult.Yes)
+            if(DesignDialog.Show(d,"Vorlage dauerhaft löschen?","Unterschriften",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No,"Löschen")==MessageBoxResult.Yes)
             {SignatureVault.Delete(item,pin.Password);Reload();}
         })));
         p.Children.Add(new TextBlock{Text="Vorlagen sind an dieses Windows-Profil und ihre PIN gebunden. Eine eingefügte Unterschrift ist ein sichtbares Objekt, keine zertifikatsbasierte digitale Signatur.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,4),FontSize=12});
