@@ -23,6 +23,21 @@ public sealed class TestFolder : IDisposable
         return File(name);
     }
 
+    /// <summary>Two 600×400 pages with the given fields, written by the core's form designer.</summary>
+    public string Form(string name, params PdfMarkup[] fields)
+    {
+        using var document = new PdfDocument();
+        for (var i = 0; i < 2; i++)
+        {
+            var page = document.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(600);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(400);
+        }
+        PdfFormDesigner.AddFields(document, fields);
+        document.Save(File(name));
+        return File(name);
+    }
+
     public static double[] Widths(string path)
     {
         using var document = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
