@@ -47,7 +47,9 @@ void ok_Click(object s,RoutedEventArgs ev){
  // clashing editable field is used.
  for(int i=0;i<_marks.Count;i++){if(i!=liveIndex&&PdfFormDesigner.EditableField(_marks[i])&&!TryNamesCompatible(_marks,i,result)){conflict=i;break;}}
  if(conflict<0){dialog.DialogResult=true;return;}
- var rename=PdfFormRename.Preview(_marks.ToArray(),liveIndex,result.Text,result.FormLabel,result.FormExport,result.FormOption,conflict);
+ // Preview judges the field as the dialog left it.
+ var edited=_marks.ToArray();edited[liveIndex]=result;
+ var rename=PdfFormRename.Preview(edited,liveIndex,result.Text,result.FormLabel,result.FormExport,result.FormOption,conflict);
  // The dialog stays open with an error when the clash cannot be merged.
  if(!rename.Merged){error.Text=L.T("Feldname existiert bereits.");return;}
  // Declining the warnings clears the result but keeps the dialog open, so the user can still

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Diagnostics;
+using System.Windows;
 
 namespace LormeVel;
 
@@ -31,6 +32,8 @@ internal static class Program
         if (stop) return 0;
         var app = new App(broker, args);
         app.InitializeComponent();
+        // App ends itself through Shutdown(), so Quick start can keep it alive without a window.
+        app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         app.Run();
         CommercialServices.LaunchPendingInstaller();
         if (RestartFiles is { } files)
