@@ -105,7 +105,7 @@ sealed class PdfPreviewSession : IDisposable
         // Caps the longest rendered side at 4000 pixels: a 3000-wide page at dpiScale 2 uses
         // quality 1.33, giving 4000 pixels.
         var quality = Math.Min(dpiScale, 4000 / Math.Max(width, height));
-        var output = new InMemoryRandomAccessStream();
+        using var output = new InMemoryRandomAccessStream();
         await page.RenderToStreamAsync(output, new()
         {
             DestinationWidth = (uint)Math.Max(1, Math.Round(width * quality)),

@@ -342,8 +342,9 @@ public sealed class PdfFormSession : IDisposable
         try
         {
             // Only changed values are rebuilt, so untouched fields keep their existing appearance
-            // streams and /V entries byte for byte.
-            for (int i = 0; i < values.Count; i++) if (values[i] != _bindings[i].Info.Value) _bindings[i].Set(values[i]);
+            // streams and /V entries byte for byte. Each written value is recorded, so a later call
+            // after a refused save compares against what the document now holds.
+            for (int i = 0; i < values.Count; i++) if (values[i] != _bindings[i].Info.Value) { _bindings[i].Set(values[i]); _bindings[i] = _bindings[i] with { Info = _bindings[i].Info with { Value = values[i] } }; }
             // The flag means "a temp file exists and has not been moved". It is set before Save so
             // that a failed or partial write is still deleted in the finally block.
             using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
