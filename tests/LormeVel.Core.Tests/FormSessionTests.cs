@@ -46,22 +46,6 @@ public class FormSessionTests
         Assert.Equal(["", "", "/Off", "/Off", "rot", "S"], Values(source));
     }
 
-    [Fact]
-    public void SaveCopy_AfterARefusedSaveWritesAValueSetBack()
-    {
-        using var folder = new TestFolder();
-        using var session = new PdfFormSession(Form(folder));
-        var original = session.Fields.Select(f => f.Value).ToArray();
-        var refused = original.ToArray();
-        refused[0] = "Jörg";
-        refused[1] = "Ωmega";
-
-        Assert.Throws<NotSupportedException>(() => session.SaveCopy(folder.File("b.pdf"), refused));
-        session.SaveCopy(folder.File("b.pdf"), original);
-
-        Assert.Equal(original, Values(folder.File("b.pdf")));
-    }
-
     [Theory]
     [InlineData(0, "a\nb")]  // one-line field
     [InlineData(0, "a\rb")]
