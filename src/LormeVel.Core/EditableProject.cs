@@ -163,7 +163,7 @@ public static class EditableProject
         // characters, and other text 4000.
         if (x is null || x.Page < 0 || !Enum.IsDefined(x.Kind) || !Enum.IsDefined(x.Alignment)
             || new[] { x.X1, x.Y1, x.X2, x.Y2 }.Any(v => !double.IsFinite(v) || v < 0 || v > 1)
-            || x.Text is null || x.Text.Length > (x.Kind == MarkupKind.Signature ? 1_400_000 : 4000)
+            || x.Text is null || x.Text.Length > (x.Kind == MarkupKind.Signature ? SignaturePath.MaxDataLength : 4000)
             || x.FontFamily is null || x.FontFamily.Length > 128 || !double.IsFinite(x.FontSize) || x.FontSize is < 4 or > 144
             || !double.IsFinite(x.StrokePoints) || x.StrokePoints is < 0 or > 20 || x.SymbolImage is not null) throw new InvalidDataException("Ungültiges Objekt im Projekt.");
         if (x.Kind == MarkupKind.Signature) SignaturePath.Validate(x.Text);

@@ -79,7 +79,7 @@ public static class PdfFormDesigner {
         var acroForm=new PdfDictionary(doc); var formFields=new PdfArray(doc); acroForm.Elements["/Fields"]=formFields; acroForm.Elements["/DR"]=resources;
         // NeedAppearances is false because every widget receives its own appearance stream below.
         acroForm.Elements.SetString("/DA","/Helv 10 Tf 0 g"); acroForm.Elements.SetBoolean("/NeedAppearances",false);
-        doc.Internals.AddObject(acroForm); ((PdfDictionary)doc.Internals.Catalog).Elements["/AcroForm"]=acroForm.ReferenceNotNull;
+        doc.Internals.AddObject(acroForm); doc.Internals.Catalog.Elements["/AcroForm"]=acroForm.ReferenceNotNull;
 
         foreach(var group in fields.GroupBy(f=>f.Text)){
             PdfMarkup first=group.First(); bool radio=first.Kind==MarkupKind.FormRadio, value=IsValueField(first.Kind), choice=IsChoice(first.Kind), combo=first.Kind==MarkupKind.FormCombo;
@@ -135,8 +135,8 @@ public static class PdfFormDesigner {
                         void Circle(double radius){ double k=radius*.5522847498; content.Append($"{N(cx+radius)} {N(cy)} m {N(cx+radius)} {N(cy+k)} {N(cx+k)} {N(cy+radius)} {N(cx)} {N(cy+radius)} c {N(cx-k)} {N(cy+radius)} {N(cx-radius)} {N(cy+k)} {N(cx-radius)} {N(cy)} c {N(cx-radius)} {N(cy-k)} {N(cx-k)} {N(cy-radius)} {N(cx)} {N(cy-radius)} c {N(cx+k)} {N(cy-radius)} {N(cx+radius)} {N(cy-k)} {N(cx+radius)} {N(cy)} c h\n"); }
                         // The radius is reduced by 0.6 so the 1 pt stroke stays inside the BBox.
                         // For example, 14×14 gives 6.4.
-                        double stroke=Math.Min(buttonWidth,h)/2-.6; Circle(stroke); content.Append("B\n");
-                        if(on){content.Append("0 g\n");Circle(stroke*.48);content.Append("f\n");}
+                        double outerRadius=Math.Min(buttonWidth,h)/2-.6; Circle(outerRadius); content.Append("B\n");
+                        if(on){content.Append("0 g\n");Circle(outerRadius*.48);content.Append("f\n");}
                     }
                     else{
                         // The 0.5 inset keeps the whole 1 pt border inside the BBox.

@@ -62,8 +62,8 @@ public sealed class PdfFormSession : IDisposable
                     PdfRectangle media = target.MediaBox;
                     // Nur unverschobene Seitenkoordinaten bearbeiten: gedrehte Seiten oder verschobene
                     // Mediaboxen würden das Feld nicht mehr am erkannten Ort zeigen.
-                    if (target.Rotate % 360 != 0 || ((PdfDictionary)target).Elements.ContainsKey("/UserUnit") || Math.Abs(media.X1) > .001 || Math.Abs(media.Y1) > .001) continue;
-                    if (((PdfDictionary)target).Elements.ContainsKey("/CropBox"))
+                    if (target.Rotate % 360 != 0 || target.Elements.ContainsKey("/UserUnit") || Math.Abs(media.X1) > .001 || Math.Abs(media.Y1) > .001) continue;
+                    if (target.Elements.ContainsKey("/CropBox"))
                     {
                         PdfRectangle c = target.CropBox;
                         if (Math.Abs(c.X1 - media.X1) > .001 || Math.Abs(c.Y1 - media.Y1) > .001 || Math.Abs(c.X2 - media.X2) > .001 || Math.Abs(c.Y2 - media.Y2) > .001) continue;
@@ -72,16 +72,16 @@ public sealed class PdfFormSession : IDisposable
                     // flags; such widgets are not listed.
                     if (!ann.Elements.ContainsKey("/Rect") || (ann.Elements.GetInteger("/F") & 35) != 0) continue;
                     PdfRectangle r = ann.Elements.GetRectangle("/Rect");
-                    double w2 = media.X2 - media.X1, h2 = media.Y2 - media.Y1;
-                    if (w2 <= 0 || h2 <= 0) continue;
+                    double mediaWidth = media.X2 - media.X1, mediaHeight = media.Y2 - media.Y1;
+                    if (mediaWidth <= 0 || mediaHeight <= 0) continue;
                     // Positions become fractions of the media box with a top-left origin. A
                     // 612×792 page with Rect [72 700 272 720] gives x≈0.118, y=1−720/792≈0.091,
                     // width≈0.327 and height≈0.025.
-                    double x = Math.Min(r.X1, r.X2) / w2, y = 1d - Math.Max(r.Y1, r.Y2) / h2;
-                    double rw = Math.Abs(r.X2 - r.X1) / w2, rh = Math.Abs(r.Y2 - r.Y1) / h2;
+                    double x = Math.Min(r.X1, r.X2) / mediaWidth, y = 1d - Math.Max(r.Y1, r.Y2) / mediaHeight;
+                    double rw = Math.Abs(r.X2 - r.X1) / mediaWidth, rh = Math.Abs(r.Y2 - r.Y1) / mediaHeight;
                     if (new[] { x, y, rw, rh }.Any(v => !double.IsFinite(v)) || x < 0 || y < 0 || rw <= 0 || rh <= 0 || x + rw > 1.00001 || y + rh > 1.00001) continue;
                     if (names != null && ann.Elements.ContainsKey("/SelvaBexLabel"))
-                        rw = Math.Min(rw, rh * h2 / w2);
+                        rw = Math.Min(rw, rh * mediaHeight / mediaWidth);
                     // FieldIndex is _bindings.Count because Bind runs before the binding is added.
                     // It therefore equals the index the new Field gets in Fields.
                     _widgets.Add(new Widget(_bindings.Count, page, x, y, rw, rh, names?[i], radio));
@@ -325,8 +325,8 @@ public sealed class PdfFormSession : IDisposable
     {
         // Values are matched to Fields by position.
         if (values.Count != _bindings.Count) throw new ArgumentException("Ungültige Formularwerte.");
-        string app = Path.GetFullPath(destination);
-        if (!app.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || File.Exists(app) || Directory.Exists(app)) throw new IOException("Bitte einen neuen PDF-Dateinamen wählen.");
+        string target = Path.GetFullPath(destination);
+        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || File.Exists(target) || Directory.Exists(target)) throw new IOException("Bitte einen neuen PDF-Dateinamen wählen.");
         // Option, registrierte Grenze und sicherer interner Text vollständig vor Dateisystemeffekten prüfen.
         for (int i = 0; i < values.Count; i++)
         {
@@ -337,8 +337,8 @@ public sealed class PdfFormSession : IDisposable
         }
         // The temp file sits in the destination directory so the final move stays on the same
         // volume.
-        string temp = Path.Combine(Path.GetDirectoryName(app)!, ".lormevel-form-" + Guid.NewGuid().ToString("N") + ".tmp");
-        bool committed = false;
+        string temp = Path.Combine(Path.GetDirectoryName(target)!, ".lormevel-form-" + Guid.NewGuid().ToString("N") + ".tmp");
+        bool temporaryCreated = false;
         try
         {
             // Only changed values are rebuilt, so untouched fields keep their existing appearance
@@ -348,7 +348,7 @@ public sealed class PdfFormSession : IDisposable
             // The flag means "a temp file exists and has not been moved". It is set before Save so
             // that a failed or partial write is still deleted in the finally block.
             using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
-            { committed = true; _doc.Save(output, false); output.Flush(true); }
+            { temporaryCreated = true; _doc.Save(output, false); output.Flush(true); }
             // Unabhängige Relade-Prüfung im isolierten Temp-Bereich; die Anwendungsdatei ist bis dahin
             // weder Schreibziel des PDFsharp-Dokuments noch anderweitig verändert.
             using (var verify = new PdfFormSession(temp))
@@ -360,11 +360,11 @@ public sealed class PdfFormSession : IDisposable
             }
             // File.Move without overwrite fails if the destination appeared after the check above;
             // the temp file is then removed.
-            File.Move(temp, app);
+            File.Move(temp, target);
             // Once moved, the temp path no longer exists, so cleanup is switched off.
-            committed = false;
+            temporaryCreated = false;
         }
-        finally { if (committed) { try { File.Delete(temp); } catch { } } }
+        finally { if (temporaryCreated) { try { File.Delete(temp); } catch { } } }
     }
 
     public void Dispose()

@@ -67,11 +67,11 @@ public static class PdfMarkupService
         // Any multiple of 360, including -360, passes as unrotated.
         if (page.Rotate % 360 != 0
             || Math.Abs(media.X1) > .001 || Math.Abs(media.Y1) > .001
-            || ((PdfDictionary)page).Elements.ContainsKey("/UserUnit"))
+            || page.Elements.ContainsKey("/UserUnit"))
             throw new NotSupportedException(
                 "Spezielle Seitenkoordinaten werden noch nicht unterstützt.");
         // Only a CropBox stored on the page itself is compared with the MediaBox.
-        if (((PdfDictionary)page).Elements.ContainsKey("/CropBox"))
+        if (page.Elements.ContainsKey("/CropBox"))
         {
             var crop = page.CropBox;
             if (Math.Abs(crop.X1 - media.X1) > .001
