@@ -23,8 +23,8 @@ public partial class DocumentView : UserControl
     /// A tab counts as empty only with no document, the default tool, no work running, no unsaved
     /// changes and no merge list.
     /// </summary>
-    internal bool IsEmpty => _previewPath == null && _tool == 0 && !_busy && !_dirty && !_mergeWorkspace;
-    internal string TabTitle => (_mergeWorkspace ? L.T("Zusammenführen") : _projectDisplayName ?? (_previewPath == null ? L.T("Neuer Tab") : Path.GetFileName(_previewPath))) + (_dirty || FormDirty || ProjectHistoryDirty ? " •" : "");
+    internal bool IsEmpty => _previewPath == null && _tool == Tool.Select && !_busy && !EditsDirty && !_mergeWorkspace;
+    internal string TabTitle => (_mergeWorkspace ? L.T("Zusammenführen") : _projectDisplayName ?? (_previewPath == null ? L.T("Neuer Tab") : Path.GetFileName(_previewPath))) + (EditsDirty || FormDirty || ProjectHistoryDirty ? " •" : "");
     internal string? TabPath => _projectDisplayName ?? _previewPath;
 
     readonly PdfPreviewSession _preview = new();
@@ -47,7 +47,7 @@ public partial class DocumentView : UserControl
     Dictionary<int, int> _savedRotations = new();
     PdfFormSession.Widget[] _formWidgets = Array.Empty<PdfFormSession.Widget>();
     string[] _formValues = Array.Empty<string>();
-    readonly List<(int Page, string Name, Control Control)> _formControls = [];
+    readonly List<(int Index, string OnValue, Control Control)> _formControls = [];
     int _liveIndex = -1;
     int _snapPage = -1;
     readonly DispatcherTimer _autoScrollTimer = new() { Interval = TimeSpan.FromMilliseconds(16) };
@@ -148,7 +148,7 @@ public partial class DocumentView : UserControl
         EnsureReady();
         if (string.Equals(Path.GetExtension(path), ".aipdf", StringComparison.OrdinalIgnoreCase))
             await OpenProjectAsync(path);
-        else { SetTool(0); SetPreviewPath(path); SetStatus(L.T("Bereit")); }
+        else { SetTool(Tool.Select); SetPreviewPath(path); SetStatus(L.T("Bereit")); }
         if (_active && !_closed) FocusReader();
     }
 
@@ -156,7 +156,7 @@ public partial class DocumentView : UserControl
     {
         EnsureReady();
         _mergeWorkspace = true;
-        SetTool(1);
+        SetTool(Tool.Merge);
         if (source != null) AddFiles(new[] { source });
         Host.RefreshTab(this);
     }
@@ -237,7 +237,7 @@ public partial class DocumentView : UserControl
         e.Handled = true;
     }
 
-    private ListBoxItem? FindItem(object source) => (source as DependencyObject) is { } d ? ItemsControl.ContainerFromElement(FileList, d) as ListBoxItem : null;
+    private ListBoxItem? FindItem(object source) => source is DependencyObject d ? ItemsControl.ContainerFromElement(FileList, d) as ListBoxItem : null;
 
     private void FileList_MouseDown(object sender, MouseButtonEventArgs e)
     {
@@ -274,7 +274,7 @@ public partial class DocumentView : UserControl
         if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
         if (!_busy && e.Data.GetData(DataFormats.FileDrop) is string[] paths)
         {
-            if (_tool == 1) AddFiles(paths);
+            if (_tool == Tool.Merge) AddFiles(paths);
             else OpenPaths(paths);
         }
         e.Handled = true;
@@ -390,7 +390,7 @@ public partial class DocumentView : UserControl
     private void FileList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // The preview follows the list selection only in the merge tool.
-        if (!_ready || _tool != 1) return;
+        if (!_ready || _tool != Tool.Merge) return;
         SetPreviewPath((FileList.SelectedItem as PdfFileItem)?.FullPath);
         UpdateControls();
     }
@@ -449,19 +449,11 @@ public partial class DocumentView : UserControl
             // Non-finite sizes fall back to 12, and others are held to 4–144.
             double size = double.IsFinite(first.Size) ? Math.Clamp(first.Size, 4, 144) : 12;
             if (DesignDialog.Show(Host, "Der ausgewählte Text wird mit einer neuen, editierbaren Textbox überdeckt. Der Originaltext bleibt im PDF enthalten und kann weiterhin gefunden oder kopiert werden. Nur für optische Korrekturen auf einfarbigem Hintergrund verwenden, nicht für vertrauliche Daten.\n\nErkannte Schrift: " + first.Font + " · verwendete Schrift: " + fontFamily + ". Position, Schrift und Farbe sind eine Annäherung.", "PDF-Text optisch ersetzen", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.No, "Optisch ersetzen") != System.Windows.MessageBoxResult.Yes) return;
-            int pageId = _selectedPage;
-            MarkupKind kind = MarkupKind.Text;
             // The box is in page fractions, so point padding is divided by the page size. On a
             // page 600 wide, 2 points is about 0.0033. At size 12 on a page 800 high, the bottom
             // grows by 12·0.7/800 = 0.0105. Each edge is clamped to the page.
             double left = Math.Clamp(box.Left - 2 / first.PageWidth, 0, 1), top = Math.Clamp(box.Top - size * .25 / first.PageHeight, 0, 1), right = Math.Clamp(box.Right + 3 / first.PageWidth, 0, 1), bottom = Math.Clamp(box.Bottom + size * .7 / first.PageHeight, 0, 1);
-            string text = _selectedText;
-            double finalSize = size;
-            string finalFont = fontFamily;
-            bool finalBold = bold;
-            bool finalItalic = italic;
-            uint transparent = uint.MaxValue;
-            PdfMarkup markup = new(pageId, kind, left, top, right, bottom, text, finalSize, finalFont, finalBold, finalItalic, transparent, null, first.Ink, 0);
+            PdfMarkup markup = new(_selectedPage, MarkupKind.Text, left, top, right, bottom, _selectedText, size, fontFamily, bold, italic, uint.MaxValue, null, first.Ink, 0);
             // The selection is cleared before the properties dialog, so it stays cleared even when
             // that dialog is cancelled.
             ClearSelection();

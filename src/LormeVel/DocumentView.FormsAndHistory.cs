@@ -11,8 +11,8 @@ dialog.ShowInTaskbar=false;
 dialog.SetResourceReference(BackgroundProperty,"Panel");dialog.SetResourceReference(ForegroundProperty,"Ink");
 var body=new StackPanel{Margin=new Thickness(20)};
 var name=new TextBox{Text=mark.Text,MaxLength=120};
-void st(string text,UIElement control){body.Children.Add(new TextBlock{Text=text,Margin=new Thickness(0,8,0,2),FontSize=11});body.Children.Add(control);}
-st(L.T(mark.Kind==MarkupKind.FormRadio?"Gruppenname":"Feldname"),name);
+void Add(string text,UIElement control){body.Children.Add(new TextBlock{Text=text,Margin=new Thickness(0,8,0,2),FontSize=11});body.Children.Add(control);}
+Add(L.T(mark.Kind==MarkupKind.FormRadio?"Gruppenname":"Feldname"),name);
 var option=new TextBox{Text=mark.FormOption,MaxLength=80};
 var value=new TextBox{Text=mark.FormValue,MaxLength=4000,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=58};
 var labelInput=new TextBox{Text=mark.FormLabel??"",MaxLength=200};
@@ -22,9 +22,9 @@ var required=new CheckBox{Content=L.T("Pflichtfeld"),IsChecked=mark.FormRequired
 var multiline=new CheckBox{Content=L.T("Mehrzeilig"),IsChecked=mark.FormMultiline,Margin=new Thickness(0,8,0,0)};
 var size=new TextBox{Text=mark.FontSize.ToString(System.Globalization.CultureInfo.CurrentCulture)};
 var alignment=new ComboBox{ItemsSource=new[]{"Linksbündig","Mittig","Rechtsbündig"}.Select(L.T).ToArray(),SelectedIndex=(int)mark.Alignment};
-if(mark.Kind==MarkupKind.FormText){st(L.T("Standardwert"),value);body.Children.Add(multiline);st(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));st(L.T("Ausrichtung"),alignment);}
-else if(PdfFormDesigner.IsChoice(mark.Kind)){st(L.T("Auswahlmöglichkeiten (eine pro Zeile)"),choices);st(L.T("Standardwert (eine Option)"),value);st(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));if(mark.Kind==MarkupKind.FormCombo)st(L.T("Ausrichtung"),alignment);}
-else{st(L.T("Beschriftung (optional)"),labelInput);st(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));if(mark.Kind==MarkupKind.FormRadio)st(L.T("Auswahlwert (eindeutig innerhalb der Gruppe)"),option);body.Children.Add(selected);}
+if(mark.Kind==MarkupKind.FormText){Add(L.T("Standardwert"),value);body.Children.Add(multiline);Add(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));Add(L.T("Ausrichtung"),alignment);}
+else if(PdfFormDesigner.IsChoice(mark.Kind)){Add(L.T("Auswahlmöglichkeiten (eine pro Zeile)"),choices);Add(L.T("Standardwert (eine Option)"),value);Add(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));if(mark.Kind==MarkupKind.FormCombo)Add(L.T("Ausrichtung"),alignment);}
+else{Add(L.T("Beschriftung (optional)"),labelInput);Add(L.T("Schriftgröße (pt)"),NumberField.Wrap(size,4,144,1,null));if(mark.Kind==MarkupKind.FormRadio)Add(L.T("Auswahlwert (eindeutig innerhalb der Gruppe)"),option);body.Children.Add(selected);}
 body.Children.Add(required);
 var error=new TextBlock{Foreground=System.Windows.Media.Brushes.IndianRed,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,0)};
 body.Children.Add(error);
@@ -80,17 +80,17 @@ try{return dialog.ShowDialog()==true?result:null;}finally{liveTimer.Stop();_live
 }
 void DrawDesignedField(PageSlot slot,LormeVel.Core.PdfMarkup m,double x,double y,double w,double h){
  double cw=w*slot.Container.Width,ch=h*slot.Container.Height;if(cw<=0||ch<=0)return;
- double vw=PdfFormDesigner.ButtonWidth(m,cw,ch);
- var field=new Border{Width=vw,Height=ch,Background=System.Windows.Media.Brushes.White,BorderBrush=System.Windows.Media.Brushes.DimGray,BorderThickness=new Thickness(Math.Max(.6,_displayZoom)),CornerRadius=m.Kind==MarkupKind.FormRadio?new CornerRadius(Math.Min(cw,ch)/2):new CornerRadius(0),ClipToBounds=true};
+ double buttonWidth=PdfFormDesigner.ButtonWidth(m,cw,ch);
+ var field=new Border{Width=buttonWidth,Height=ch,Background=System.Windows.Media.Brushes.White,BorderBrush=System.Windows.Media.Brushes.DimGray,BorderThickness=new Thickness(Math.Max(.6,_displayZoom)),CornerRadius=m.Kind==MarkupKind.FormRadio?new CornerRadius(Math.Min(cw,ch)/2):new CornerRadius(0),ClipToBounds=true};
  // Point sizes become pixels by 4/3 times zoom: 12 pt at zoom 1 gives 16 px. Check and radio marks
  // fill 72% of the smaller side.
- var logo=new TextBlock{Text=PdfFormDesigner.IsValueField(m.Kind)?m.FormValue+(m.Kind==MarkupKind.FormCombo?"  ▾":""):m.FormSelected?(m.Kind==MarkupKind.FormRadio?"●":"✓"):"",Foreground=System.Windows.Media.Brushes.Black,FontSize=PdfFormDesigner.IsValueField(m.Kind)?m.FontSize*4.0/3.0*_displayZoom:Math.Max(1,Math.Min(vw,ch)*.72),TextWrapping=m.FormMultiline?TextWrapping.Wrap:TextWrapping.NoWrap,VerticalAlignment=m.FormMultiline?VerticalAlignment.Top:VerticalAlignment.Center,TextAlignment=PdfFormDesigner.IsValueField(m.Kind)?(m.Alignment==MarkupAlignment.Right?TextAlignment.Right:m.Alignment==MarkupAlignment.Center?TextAlignment.Center:TextAlignment.Left):TextAlignment.Center,Margin=new Thickness(1,0,1,0)};
+ var content=new TextBlock{Text=PdfFormDesigner.IsValueField(m.Kind)?m.FormValue+(m.Kind==MarkupKind.FormCombo?"  ▾":""):m.FormSelected?(m.Kind==MarkupKind.FormRadio?"●":"✓"):"",Foreground=System.Windows.Media.Brushes.Black,FontSize=PdfFormDesigner.IsValueField(m.Kind)?m.FontSize*4.0/3.0*_displayZoom:Math.Max(1,Math.Min(buttonWidth,ch)*.72),TextWrapping=m.FormMultiline?TextWrapping.Wrap:TextWrapping.NoWrap,VerticalAlignment=m.FormMultiline?VerticalAlignment.Top:VerticalAlignment.Center,TextAlignment=PdfFormDesigner.IsValueField(m.Kind)?(m.Alignment==MarkupAlignment.Right?TextAlignment.Right:m.Alignment==MarkupAlignment.Center?TextAlignment.Center:TextAlignment.Left):TextAlignment.Center,Margin=new Thickness(1,0,1,0)};
  if(m.Kind==MarkupKind.FormList){var panel=new StackPanel();foreach(var c in PdfFormDesigner.Choices(m))panel.Children.Add(new TextBlock{Text=c,Foreground=System.Windows.Media.Brushes.Black,Background=c==m.FormValue?System.Windows.Media.Brushes.LightSteelBlue:System.Windows.Media.Brushes.Transparent,FontSize=m.FontSize*4.0/3.0*_displayZoom,Padding=new Thickness(2,0,0,0),TextTrimming=TextTrimming.CharacterEllipsis});field.Child=panel;}
- else field.Child=logo;
+ else field.Child=content;
  Canvas.SetLeft(field,x*slot.Container.Width);Canvas.SetTop(field,y*slot.Container.Height);slot.Overlay.Children.Add(field);
  // The label is drawn only if the width left after the button exceeds a 4 pt gap, about 5.33 px at
  // zoom 1. LabelSize works in points, so the result is scaled back to pixels.
- if(PdfFormDesigner.IsButton(m.Kind)&&!string.IsNullOrEmpty(m.FormLabel)&&cw>vw+4*(4.0/3.0)*_displayZoom){ double ps=4.0/3.0*_displayZoom;double area=PdfFormDesigner.LabelSize(m,cw/ps,ch/ps)*ps;var label=new TextBlock{Text=m.FormLabel,Foreground=System.Windows.Media.Brushes.Black,FontFamily=new System.Windows.Media.FontFamily("Arial"),FontSize=area,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center};var clip=new Border{Width=cw-vw-4*ps,Height=ch,Child=label,ClipToBounds=true};Canvas.SetLeft(clip,x*slot.Container.Width+vw+4*ps);Canvas.SetTop(clip,y*slot.Container.Height);slot.Overlay.Children.Add(clip);}
+ if(PdfFormDesigner.IsButton(m.Kind)&&!string.IsNullOrEmpty(m.FormLabel)&&cw>buttonWidth+4*(4.0/3.0)*_displayZoom){ double ps=4.0/3.0*_displayZoom;double labelSize=PdfFormDesigner.LabelSize(m,cw/ps,ch/ps)*ps;var label=new TextBlock{Text=m.FormLabel,Foreground=System.Windows.Media.Brushes.Black,FontFamily=new System.Windows.Media.FontFamily("Arial"),FontSize=labelSize,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center};var clip=new Border{Width=cw-buttonWidth-4*ps,Height=ch,Child=label,ClipToBounds=true};Canvas.SetLeft(clip,x*slot.Container.Width+buttonWidth+4*ps);Canvas.SetTop(clip,y*slot.Container.Height);slot.Overlay.Children.Add(clip);}
 }
 /// <summary>
 /// Each recorded edit bumps the branch counter. After an undo, a new edit can restore the saved
@@ -101,7 +101,7 @@ bool ProjectHistoryDirty=>_projectFilePath!=null&&
 /// <summary>
 /// The mark comparison depends on order, so reordered marks count as unsaved.
 /// </summary>
-bool _dirty=>!_marks.SequenceEqual(_savedMarks)||!SameRotations(_rotations,_savedRotations);
+bool EditsDirty=>!_marks.SequenceEqual(_savedMarks)||!SameRotations(_rotations,_savedRotations);
 static bool SameRotations(IReadOnlyDictionary<int,int> a,IReadOnlyDictionary<int,int> b)=>
  a.Count==b.Count&&a.All(x=>b.TryGetValue(x.Key,out var y)&&y==x.Value);
 /// <summary>
@@ -141,13 +141,13 @@ void ClearEditHistory(){
  _history.Clear();_savedMarks=Array.Empty<LormeVel.Core.PdfMarkup>();_savedRotations.Clear();_savedFormValues=_savedFormOriginal=null;
  _historyBranch=_savedHistoryBranch=0;_savedUndoCount=_savedRedoCount=0;
 }
-bool CanUndoEdit=>!_busy&&!_layoutPending&&!_gesture&&_tool==(int)Tool.Select&&_history.CanUndo;
-bool CanRedoEdit=>!_busy&&!_layoutPending&&!_gesture&&_tool==(int)Tool.Select&&_history.CanRedo;
+bool CanUndoEdit=>!_busy&&!_layoutPending&&!_gesture&&_tool==Tool.Select&&_history.CanUndo;
+bool CanRedoEdit=>!_busy&&!_layoutPending&&!_gesture&&_tool==Tool.Select&&_history.CanRedo;
 internal bool HandleHistoryShortcut(System.Windows.Input.KeyEventArgs e){
  // Only Ctrl+Z or Ctrl+Y without Alt is handled. Ctrl+Shift+Z also counts as redo.
  if((Keyboard.Modifiers&ModifierKeys.Control)==0||(Keyboard.Modifiers&ModifierKeys.Alt)!=0||(e.Key!=Key.Z&&e.Key!=Key.Y))return false;
  var f=Keyboard.FocusedElement;
- if(f is TextBox box&&!_formControls.Any(c=>c.Item3==box))return false;   // other text boxes keep native undo
+ if(f is TextBox box&&!_formControls.Any(c=>c.Control==box))return false;   // other text boxes keep native undo
  if(Keyboard.FocusedElement is ListBoxItem)return false;
  StepEditHistory(e.Key==Key.Y||(Keyboard.Modifiers&ModifierKeys.Shift)!=0);
  e.Handled=true;return true;
@@ -181,7 +181,7 @@ bool FormMode=>_formFields!=null;
 /// </summary>
 bool FormDirty=>FormMode?!(_savedFormValues??_formFields.Select(f=>f.Value).ToArray()).SequenceEqual(_formValues):_savedFormValues!=null&&_savedFormOriginal!=null&&!_savedFormValues.SequenceEqual(_savedFormOriginal,StringComparer.Ordinal);
 void FillForm_Click(object sender,RoutedEventArgs e){
- if(_busy||_tool!=(int)Tool.Select||_previewPath==null)return;
+ if(_busy||_tool!=Tool.Select||_previewPath==null)return;
  if(FormMode){
   if(FormDirty&&DesignDialog.Show(Host,"Nicht gespeicherte Formularwerte verwerfen?","Formular",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No,"Verwerfen")!=MessageBoxResult.Yes)return;
   // Leaving form mode is recorded only when values differ from the originals, so it can be undone.
@@ -189,7 +189,7 @@ void FillForm_Click(object sender,RoutedEventArgs e){
   ResetInlineForm();UpdateControls();SetStatus(L.T("Formularmodus beendet."));return;
  }
  // Form filling starts only from a document with no pending edits or layout.
- if(HasEdits||_dirty||_layoutPending)return;
+ if(HasEdits||EditsDirty||_layoutPending)return;
  try{
   if(!SourceUnchanged())throw new System.IO.IOException("Quelldatei wurde geändert. Bitte erneut öffnen.");
   using(var form=new PdfFormSession(_previewPath)){

@@ -27,9 +27,9 @@ public partial class DocumentView : UserControl
 	/// Undo and redo share one history walk, and the flag picks the direction: false for undo, true
 	/// for redo.
 	/// </summary>
-	private void UndoStep_Click(object a, RoutedEventArgs b) => StepEditHistory(false);
+	private void UndoStep_Click(object sender, RoutedEventArgs e) => StepEditHistory(false);
 
-	private void RedoStep_Click(object a, RoutedEventArgs b) => StepEditHistory(true);
+	private void RedoStep_Click(object sender, RoutedEventArgs e) => StepEditHistory(true);
 
 	/// <summary>Eases a drag distance: nothing within 10 units, then quadratic, capped at 130.</summary>
 	internal static double EaseDrag(double d)

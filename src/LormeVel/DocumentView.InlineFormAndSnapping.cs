@@ -112,12 +112,12 @@ public partial class DocumentView
             int index = widget.FieldIndex;
             // Widget geometry is a fraction of the page. Width 0.25 on an 800 px page is 200 px,
             // and the size never drops below 1 px.
-            double pageWidth = Math.Max(1, widget.Width * slot.Container.Width);
-            double pageHeight = Math.Max(1, widget.Height * slot.Container.Height);
+            double boxWidth = Math.Max(1, widget.Width * slot.Container.Width);
+            double boxHeight = Math.Max(1, widget.Height * slot.Container.Height);
             // The font follows the zoom but stays within 66% of the box height and 1–144. At zoom
             // 1.5 in a 24 px box this gives min(20, 15.84) = 15.84.
             double pointSize = Math.Clamp(
-                Math.Min(13.333 * _displayZoom, pageHeight * 0.66), 1, 144);
+                Math.Min(13.333 * _displayZoom, boxHeight * 0.66), 1, 144);
             Control control;
             if (field.ListChoice)
             {
@@ -251,7 +251,7 @@ public partial class DocumentView
                     BorderBrush = Brushes.SteelBlue,
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(0),
-                    FontSize = Math.Clamp(Math.Min(pageWidth, pageHeight) * 0.72, 1, 100)
+                    FontSize = Math.Clamp(Math.Min(boxWidth, boxHeight) * 0.72, 1, 100)
                 };
                 toggle.Click += (_, _) =>
                 {
@@ -265,8 +265,8 @@ public partial class DocumentView
                 toggle.Unchecked += (_, _) => toggle.Content = "";
                 control = toggle;
             }
-            control.Width = pageWidth;
-            control.Height = pageHeight;
+            control.Width = boxWidth;
+            control.Height = boxHeight;
             control.ToolTip = field.Name;
             AutomationProperties.SetName(control, field.Name);
             Canvas.SetLeft(control, widget.X * slot.Container.Width);

@@ -52,7 +52,7 @@ public partial class DocumentView : UserControl
                 e.Handled = true;
                 return;
             }
-            if (e.Key == Key.V && _tool == 0 && _pageCount > 0)
+            if (e.Key == Key.V && _tool == Tool.Select && _pageCount > 0)
             {
                 PasteObject(_pageIndex);
                 e.Handled = true;
@@ -66,7 +66,7 @@ public partial class DocumentView : UserControl
             }
             // Ctrl+S is only taken when there is something to save or a project file is already
             // open. Otherwise the key is left unhandled.
-            if (e.Key == Key.S && (HasEdits || _dirty || FormDirty || _history.CanUndo || _history.CanRedo || _projectFilePath != null))
+            if (e.Key == Key.S && (HasEdits || EditsDirty || FormDirty || _history.CanUndo || _history.CanRedo || _projectFilePath != null))
             {
                 if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) SaveEdit_Click(sender, e); else SaveProject_Click(sender, e);
                 e.Handled = true;
@@ -99,8 +99,8 @@ public partial class DocumentView : UserControl
         }
         // Escape works in two steps. The first press drops the active tool, and a second press
         // returns to Select mode.
-        if (e.Key == Key.Escape && _tool == 0) { SetMode(ReaderMode.Select); e.Handled = true; return; }
-        if (e.Key == Key.Escape && _tool != 0) { SetTool(0); e.Handled = true; return; }
+        if (e.Key == Key.Escape && _tool == Tool.Select) { SetMode(ReaderMode.Select); e.Handled = true; return; }
+        if (e.Key == Key.Escape && _tool != Tool.Select) { SetTool(Tool.Select); e.Handled = true; return; }
         if (_pageCount > 0 && e.Key == Key.PageDown) { GoPage(_pageIndex + 1); e.Handled = true; }
         else if (_pageCount > 0 && e.Key == Key.PageUp) { GoPage(_pageIndex - 1); e.Handled = true; }
     }
@@ -321,7 +321,7 @@ public partial class DocumentView : UserControl
     {
         // Throws instead of returning false so the caller can show the reason. History without a
         // project file would be lost on restart.
-        if (_busy || _gesture || _layoutPending || _dirty || FormDirty || ProjectHistoryDirty || _tool != 0 || _mergeWorkspace
+        if (_busy || _gesture || _layoutPending || EditsDirty || FormDirty || ProjectHistoryDirty || _tool != Tool.Select || _mergeWorkspace
             || (_projectFilePath == null && (_history.CanUndo || _history.CanRedo)))
             throw new InvalidOperationException(L.T("Bitte offene Bearbeitungen als AIPDF speichern und laufende Werkzeuge beenden, bevor die Sprache gewechselt wird."));
         // A project file is preferred over the PDF itself. The method returns null when nothing is

@@ -64,7 +64,7 @@ public partial class DocumentView
             double width = SignatureGeometry.ResizeWidth(fixedPoint.X * pw, fixedPoint.Y * ph, sx, sy, target.X * pw, target.Y * ph, pw, ph, ratio, null, null);
             var snapped = new Point(fixedPoint.X + sx * width / pw, fixedPoint.Y + sy * width / ratio / ph);
             var snapTarget = SnapPoint(page, snapped, _objectIndex);
-            width = SignatureGeometry.ResizeWidth(fixedPoint.X * pw, fixedPoint.Y * ph, sx, sy, target.X * pw, target.Y * ph, pw, ph, ratio, _guideX is { } gx ? snapTarget.X * pw : null, _guideY is { } gy ? snapTarget.Y * ph : null);
+            width = SignatureGeometry.ResizeWidth(fixedPoint.X * pw, fixedPoint.Y * ph, sx, sy, target.X * pw, target.Y * ph, pw, ph, ratio, _guideX is not null ? snapTarget.X * pw : null, _guideY is not null ? snapTarget.Y * ph : null);
             var resized = new Point(Math.Clamp(fixedPoint.X + sx * width / pw, 0, 1), Math.Clamp(fixedPoint.Y + sy * width / ratio / ph, 0, 1));
             if (_guideX is { } guideUsed && Math.Abs(resized.X - guideUsed) > 0.00000001) _guideX = null;
             if (_guideY is { } guideUsedY && Math.Abs(resized.Y - guideUsedY) > 0.00000001) _guideY = null;
@@ -84,9 +84,9 @@ public partial class DocumentView
         var point = part == 1 ? new Point(moved.X1, moved.Y1) : new Point(moved.X2, moved.Y2);
         var anchor = part == 1 ? new Point(moved.X2, moved.Y2) : new Point(moved.X1, moved.Y1);
         var snap = SnapPoint(page, point, _objectIndex);
-        var slot2 = _slots[page];
-        double pageAspect = Math.Max(1e-3, Math.Abs(original.X2 - original.X1) * slot2.Container.Width)
-                          / Math.Max(1e-3, Math.Abs(original.Y2 - original.Y1) * slot2.Container.Height);
+        var pageSlot = _slots[page];
+        double pageAspect = Math.Max(1e-3, Math.Abs(original.X2 - original.X1) * pageSlot.Container.Width)
+                          / Math.Max(1e-3, Math.Abs(original.Y2 - original.Y1) * pageSlot.Container.Height);
         var constrained = ConstrainPoint(page, anchor, snap, moved.Kind == MarkupKind.Arrow, pageAspect);
         if (constrained != snap) ClearSnapGuides();
         return part == 1 ? moved with { X1 = constrained.X, Y1 = constrained.Y } : moved with { X2 = constrained.X, Y2 = constrained.Y };
@@ -135,7 +135,7 @@ public partial class DocumentView
 
     private void PasteObject(int page, Point? point = null)
     {
-        if (_busy || _layoutPending || _tool != 0 || page < 0 || page >= _slots.Count) return;
+        if (_busy || _layoutPending || _tool != Tool.Select || page < 0 || page >= _slots.Count) return;
         try
         {
             if (!Clipboard.ContainsData(ObjectClipboardFormat)) return;
@@ -185,7 +185,7 @@ public partial class DocumentView
 
     private void Viewer_ContextMenu(object sender, MouseButtonEventArgs e)
     {
-        if (FormMode || _busy || _layoutPending || _tool != 0) return;
+        if (FormMode || _busy || _layoutPending || _tool != Tool.Select) return;
         int page = HitPage(e);
         if (page < 0) return;
         var p = Normalized(e.GetPosition(_slots[page].Container), _slots[page]);
@@ -244,7 +244,7 @@ public partial class DocumentView
 
     private void Signature_Click(object sender, RoutedEventArgs e)
     {
-        if (_busy || _tool != 0 || _layoutPending || _previewPath is null || _pageIndex < 0 || _pageIndex >= _slots.Count) return;
+        if (_busy || _tool != Tool.Select || _layoutPending || _previewPath is null || _pageIndex < 0 || _pageIndex >= _slots.Count) return;
         try
         {
             string? text = SignatureDialog.Show(Host, ((App)Application.Current).IsPro, true);

@@ -50,13 +50,13 @@ public partial class DocumentView : UserControl
                 var original=_pageSizes[i];double width=Math.Max(1,original.Width*factor),height=Math.Max(1,original.Height*factor);
                 var image=new Image{Width=width,Height=height,Stretch=Stretch.Fill};image.SnapsToDevicePixels=true;
                 var overlay=new Canvas{Width=width,Height=height};overlay.ClipToBounds=true;overlay.IsHitTestVisible=false;
-                var editLayer=new Canvas{Width=width,Height=height};editLayer.ClipToBounds=true;
-                var grid=new Grid();grid.Children.Add(image);grid.Children.Add(overlay);grid.Children.Add(editLayer);
+                var formLayer=new Canvas{Width=width,Height=height};formLayer.ClipToBounds=true;
+                var grid=new Grid();grid.Children.Add(image);grid.Children.Add(overlay);grid.Children.Add(formLayer);
                 var border=new Border{Background=Brushes.White,Width=width,Height=height,Margin=new Thickness(0,0,0,PageGap),HorizontalAlignment=HorizontalAlignment.Center,Child=grid,Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=9,ShadowDepth=2,Opacity=.16,Color=Colors.Black}};
                 border.LayoutTransform=new RotateTransform(_rotations.GetValueOrDefault(i));
                 // Tops increase in page order with PageGap between slots. PageAt's binary search
                 // depends on this.
-                PreviewPages.Children.Add(border);double itemHeight=displaySizes[i].Height*factor;_slots.Add(new PageSlot(image,border,overlay,editLayer,top,itemHeight));top+=itemHeight+PageGap;
+                PreviewPages.Children.Add(border);double itemHeight=displaySizes[i].Height*factor;_slots.Add(new PageSlot(image,border,overlay,formLayer,top,itemHeight));top+=itemHeight+PageGap;
             }
             // UpdateLayout runs first so the scroll offset is applied against the new extent.
             RedrawOverlays();DrawInlineForms();PreviewScroll.UpdateLayout();
@@ -342,26 +342,26 @@ public partial class DocumentView : UserControl
         Host.OpenFiles(paths,false);
     }
 
-    void SetTool(int tool)
+    void SetTool(Tool tool)
     {
-        // Tools cannot open while edits exist. Closing with 0 is always allowed.
-        if(tool!=0&&HasEdits)return;
+        // Tools cannot open while edits exist. Closing with Select is always allowed.
+        if(tool!=Tool.Select&&HasEdits)return;
         _tool=tool;
-        if(tool != 0) SetMode(ReaderMode.Select);
-        ToolPanel.Visibility=tool==0?Visibility.Collapsed:Visibility.Visible;MergePanel.Visibility=tool==1?Visibility.Visible:Visibility.Collapsed;SplitPanel.Visibility=tool==2?Visibility.Visible:Visibility.Collapsed;
-        ToolTitle.Text=tool==1?"Zusammenführen":"Seiten exportieren";
-        MergeToolButton.Tag=tool==1?"Active":null;SplitToolButton.Tag=tool==2?"Active":null;
+        if(tool != Tool.Select) SetMode(ReaderMode.Select);
+        ToolPanel.Visibility=tool==Tool.Select?Visibility.Collapsed:Visibility.Visible;MergePanel.Visibility=tool==Tool.Merge?Visibility.Visible:Visibility.Collapsed;SplitPanel.Visibility=tool==Tool.Split?Visibility.Visible:Visibility.Collapsed;
+        ToolTitle.Text=tool==Tool.Merge?"Zusammenführen":"Seiten exportieren";
+        MergeToolButton.Tag=tool==Tool.Merge?"Active":null;SplitToolButton.Tag=tool==Tool.Split?"Active":null;
         UpdateControls();
     }
     void MergeTool_Click(object sender,RoutedEventArgs e)
     {
         if(_busy||HasEdits)return;
-        if(_tool==1)SetTool(0);
+        if(_tool==Tool.Merge)SetTool(Tool.Select);
         else if(_mergeWorkspace||IsEmpty)StartMerge(_previewPath);
         else Host.OpenMergeWorkspace(_previewPath);
     }
-    void SplitTool_Click(object sender,RoutedEventArgs e){if(!_busy&&!HasEdits&&_pageCount>0)SetTool(_tool==2?0:2);}
-    void CloseTool_Click(object sender,RoutedEventArgs e){if(!_busy)SetTool(0);}
+    void SplitTool_Click(object sender,RoutedEventArgs e){if(!_busy&&!HasEdits&&_pageCount>0)SetTool(_tool==Tool.Split?Tool.Select:Tool.Split);}
+    void CloseTool_Click(object sender,RoutedEventArgs e){if(!_busy)SetTool(Tool.Select);}
     void ActualSize_Click(object sender,RoutedEventArgs e){_zoom=1.0;UpdateControls();_=RequestPreviewAsync();}
     void FitWidth_Click(object sender,RoutedEventArgs e){_zoom=-1.0;UpdateControls();_=RequestPreviewAsync();}
 }

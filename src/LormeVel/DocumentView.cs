@@ -147,18 +147,18 @@ public partial class DocumentView : UserControl
     bool CanDesignForms => ((App)Application.Current).IsPro;
     void DesignForm_Click(object sender, RoutedEventArgs e)
     {
-        if (_busy || _tool != 0 || FormMode || _previewPath is null) return;
+        if (_busy || _tool != Tool.Select || FormMode || _previewPath is null) return;
         if (!CanDesignForms) {
             DesignDialog.Show(Host!, "Formularerstellung gehört zu Pro. Lizenz in den Einstellungen aktivieren.", "Formular-Designer", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, "Statisch exportieren");
             return;
         }
         var menu = new ContextMenu { PlacementTarget = DesignFormButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Right };
-        foreach (var entry in new[] { ("Textfeld", ReaderMode.FormText), ("Mehrzeiliges Textfeld", ReaderMode.FormMultiline), ("Checkbox", ReaderMode.FormCheck), ("RadioButton (Gruppe)", ReaderMode.FormRadio), ("Dropdown", ReaderMode.FormCombo), ("Listenfeld", ReaderMode.FormList) })
+        foreach (var (label, mode) in new[] { ("Textfeld", ReaderMode.FormText), ("Mehrzeiliges Textfeld", ReaderMode.FormMultiline), ("Checkbox", ReaderMode.FormCheck), ("RadioButton (Gruppe)", ReaderMode.FormRadio), ("Dropdown", ReaderMode.FormCombo), ("Listenfeld", ReaderMode.FormList) })
         {
-            var item = new MenuItem { Header = L.T(entry.Item1) };
+            var item = new MenuItem { Header = L.T(label) };
             // The normal menu entries clear _newRadioGroup, so a radio button placed from them
             // joins the most recent group.
-            item.Click += (_, _) => { _newRadioGroup = false; SetMode(entry.Item2); SetStatus(L.T("Zum Platzieren klicken · Esc beendet das Werkzeug.")); };
+            item.Click += (_, _) => { _newRadioGroup = false; SetMode(mode); SetStatus(L.T("Zum Platzieren klicken · Esc beendet das Werkzeug.")); };
             menu.Items.Add(item);
         }
         var radio = new MenuItem { Header = L.T("RadioButton (neue Gruppe)") };
@@ -168,7 +168,7 @@ public partial class DocumentView : UserControl
     }
     void PlaceFormField(int page, Point point)
     {
-        if (!CanDesignForms || _tool != 0 || FormMode) return;
+        if (!CanDesignForms || _tool != Tool.Select || FormMode) return;
         try {
             // Placing fields on rotated pages is refused.
             if (_rotations.ContainsKey(page)) throw new NotSupportedException("Formularfelder auf gedrehten Seiten noch nicht verfügbar.");

@@ -31,7 +31,7 @@ public partial class DocumentView : UserControl
     private string? _previewPath, _lastOutput;
     private int _pageIndex, _pageCount, _previewGeneration;
     private double _zoom = 1;
-    private int _tool;
+    private Tool _tool;
     private Point _panStart;
     private double _panX, _panY;
     private bool _panning;
@@ -114,7 +114,7 @@ public partial class DocumentView : UserControl
     {
         if (_busy || FormMode || _gesture) return;
         // Without pages, or while another tool is active, only Select and Pan can be chosen.
-        if (mode != ReaderMode.Select && mode != ReaderMode.Pan && (_pageCount == 0 || _tool != 0)) return;
+        if (mode != ReaderMode.Select && mode != ReaderMode.Pan && (_pageCount == 0 || _tool != Tool.Select)) return;
         _mode = mode;
         _objectIndex = -1;
         ClearSelection();
@@ -129,17 +129,17 @@ public partial class DocumentView : UserControl
             // The button order must match the ReaderMode values, because each index is cast to a
             // mode. The check i < 2 relies on Select and Pan coming first.
             modes[i].Tag = _mode == (ReaderMode)i ? "Active" : null;
-            modes[i].IsEnabled = !_busy && _pageCount > 0 && (i < 2 || _tool == 0);
+            modes[i].IsEnabled = !_busy && _pageCount > 0 && (i < 2 || _tool == Tool.Select);
         }
-        DesignFormButton.IsEnabled = !_busy && !FormMode && !_layoutPending && _tool == 0 && _pageCount > 0;
+        DesignFormButton.IsEnabled = !_busy && !FormMode && !_layoutPending && _tool == Tool.Select && _pageCount > 0;
         DesignFormButton.Tag = IsFormDrawingMode(_mode) ? "Active" : null;
         UndoEditButton.IsEnabled = CanUndoEdit;
         RedoEditButton.IsEnabled = CanRedoEdit;
         SaveEditButton.IsEnabled = !_busy && HasEdits;
-        SaveProjectButton.IsEnabled = !_busy && !_layoutPending && !_gesture && _pageCount > 0 && _tool == 0 && (HasEdits || _dirty || FormDirty || _history.CanUndo || _history.CanRedo || _projectFilePath != null);
-        RotateLeftButton.IsEnabled = RotateRightButton.IsEnabled = !_busy && !_layoutPending && _pageCount > 0 && _tool == 0;
-        SignatureButton.IsEnabled = !_busy && !_layoutPending && _tool == 0 && _pageCount > 0;
-        FillFormButton.IsEnabled = !_busy && _tool == 0 && _pageCount > 0 && !HasEdits;
+        SaveProjectButton.IsEnabled = !_busy && !_layoutPending && !_gesture && _pageCount > 0 && _tool == Tool.Select && (HasEdits || EditsDirty || FormDirty || _history.CanUndo || _history.CanRedo || _projectFilePath != null);
+        RotateLeftButton.IsEnabled = RotateRightButton.IsEnabled = !_busy && !_layoutPending && _pageCount > 0 && _tool == Tool.Select;
+        SignatureButton.IsEnabled = !_busy && !_layoutPending && _tool == Tool.Select && _pageCount > 0;
+        FillFormButton.IsEnabled = !_busy && _tool == Tool.Select && _pageCount > 0 && !HasEdits;
         // Form mode runs after the general rules and overrides the enabled states set above.
         if (FormMode)
         {
@@ -161,7 +161,7 @@ public partial class DocumentView : UserControl
         {
             _marks.Count > 0 ? $"{_marks.Count} Objekte" : "",
             _rotations.Count > 0 ? $"{_rotations.Count} gedreht" : "",
-            _dirty || FormDirty || ProjectHistoryDirty ? "Ungespeichert" : ""
+            EditsDirty || FormDirty || ProjectHistoryDirty ? "Ungespeichert" : ""
         }.Where(x => x.Length > 0));
         // This only disables these tools. Re-enabling them is left to other code.
         if (HasEdits) MergeToolButton.IsEnabled = SplitToolButton.IsEnabled = PrintButton.IsEnabled = false;
@@ -236,7 +236,7 @@ public partial class DocumentView : UserControl
         _gestureStart = _gestureEnd = Normalized(e.GetPosition(_slots[page].Container), _slots[page]);
         // A double click on an object switches to Object mode and opens its editor instead of
         // starting a drag.
-        if (e.ClickCount == 2 && _tool == 0 && _mode is ReaderMode.Select or ReaderMode.Object)
+        if (e.ClickCount == 2 && _tool == Tool.Select && _mode is ReaderMode.Select or ReaderMode.Object)
         {
             var hit = HitObject(page, _gestureStart);
             if (hit.Index >= 0)
@@ -433,7 +433,7 @@ public partial class DocumentView : UserControl
 
     private bool CanDiscardEdits()
     {
-        if (!_dirty && !FormDirty && !ProjectHistoryDirty) return true;
+        if (!EditsDirty && !FormDirty && !ProjectHistoryDirty) return true;
         // No is the default answer, so pressing Enter keeps the edits.
         return DesignDialog.Show(Host,
             "Ungespeicherte Änderungen in „" + TabTitle.TrimEnd(' ', '•') + "“. Verwerfen?",
